@@ -509,7 +509,7 @@ namespace ConfigUpdateTool
             WriteLog("[OBTEZOInfo] GetWebPageAsync start");
             using (var client = new HttpClient())
             {
-                WriteLog("[OBTEZOInfo] ServerTestMode: {0}", IsServerTestMode);
+                WriteLog(string.Format("[OBTEZOInfo] ServerTestMode: {0}", IsServerTestMode));
                 client.DefaultRequestHeaders.Add("User-Agent", "Mozilla/5.0 (Windows NT 6.3; Trident/7.0; rv:11.0)");
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
                 client.Timeout = TimeSpan.FromSeconds(30);
