@@ -446,8 +446,6 @@ namespace ConfigUpdateTool
             DateTime date = DateTime.ParseExact(lastCheckConfigDate, DateFormat, null);
             string iChkYmd = date.AddDays(iIntDay).ToString("yyyyMMdd");
             WriteLog("[OBTEZOInfo] nextDay: " + iChkYmd);
-            UpdateXml("CheckDate", GetToday("yyyyMMdd"));
-            UpdateXml("CheckCount", xmlCheckConfigCount.ToString());
 
             if (string.Compare(iNowDate, iChkYmd) < 0 | DisableCheck)
             {
@@ -455,6 +453,8 @@ namespace ConfigUpdateTool
                 WriteLog("[OBTEZOInfo] Next Check Day : " + iChkYmd);
                 return (int)ExistCode.NotNextCheckDate;
             }
+            UpdateXml("CheckDate", GetToday("yyyyMMdd"));
+            UpdateXml("CheckCount", xmlCheckConfigCount.ToString());
             WriteLog("[OBTEZOInfo] Interval is elapsed. Check for updates on server.");
 
             return (int)ExistCode.Normal;
@@ -534,7 +534,7 @@ namespace ConfigUpdateTool
                     WriteLog(string.Format("    Response Content: ------------{0}", response.Content.Headers));
                     WriteLog("    Response ReasonPhrase: -------" + response.ReasonPhrase);
                     WriteLog(string.Format("    Response RequestMessage: -----{0}", response.RequestMessage));
-                    WriteLog(string.Format("    Response Content: ------------{0}", response.Content.ReadAsStringAsync()));
+                    WriteLog(string.Format("    Response Content: ------------{0}", await response.Content.ReadAsStringAsync()));
                     responseString = await response.Content.ReadAsStringAsync();                                        // Get the body content
                     return await response.Content.ReadAsStringAsync();
                 }
@@ -624,9 +624,10 @@ namespace ConfigUpdateTool
             WriteLog("[OBTEZOInfo] Download url: " + updateURL);
             try
             {
-                WebClient wc = new WebClient();
-                wc.DownloadFile(updateURL, downloadPath);
-                wc.Dispose();
+                using (WebClient wc = new WebClient())
+                {
+                    wc.DownloadFile(updateURL, downloadPath);
+                }
             }
             catch (Exception ex)
             {
@@ -960,8 +961,8 @@ namespace ConfigUpdateTool
             {
                 System.IO.StreamReader objReader = new System.IO.StreamReader(path);
                 string sLine = objReader.ReadLine();
-                errorNo = int.Parse(sLine);
                 objReader.Close();
+                errorNo = int.Parse(sLine);
             }
             catch
             {
@@ -1094,9 +1095,11 @@ namespace ConfigUpdateTool
                         }
                         WriteLog(string.Format("[OBTEZOInfo] Profile is updated: res:{0}", res), forceWriteLogBothDbgRel: true);
                     }
-                    installRegistory();
-                    res = OBTEZO_RESULT.OBTEZO_RESULT_UPDATE_COMPLETED;
-                    WriteLog(string.Format("[OBTEZOInfo] Reg is updated: res:{0}", res), forceWriteLogBothDbgRel: true);
+                    if (res == OBTEZO_RESULT.OBTEZO_RESULT_UPDATE_COMPLETED)
+                    {
+                        installRegistory();
+                        WriteLog(string.Format("[OBTEZOInfo] Reg is updated: res:{0}", res), forceWriteLogBothDbgRel: true);
+                    }
                 }
                 else
                 {
@@ -1146,6 +1149,7 @@ namespace ConfigUpdateTool
             WriteLog("[OBTEZOInfo] installRegistory start", forceWriteLogBothDbgRel: true);
             string registry = Path.Combine(registryPath, registryFile);
             WriteLog("[OBTEZOInfo] registryFile: " + registry);
+            RegistryKey hKey = null;
             try
             {
                 if (!System.IO.File.Exists(registry))
@@ -1164,7 +1168,6 @@ namespace ConfigUpdateTool
 
                 string[] regLines = null;
                 regLines = System.IO.File.ReadAllLines(registry);
-                RegistryKey hKey = null;
                 string currentKey = null;
 
                 WriteLog(string.Format("[OBTEZOInfo] {0} lines is read", regLines.Length), forceWriteLogBothDbgRel: true);
@@ -1178,13 +1181,14 @@ namespace ConfigUpdateTool
                         {
                             currentKey = line.Trim('[', ']');
                             WriteLog("[OBTEZOInfo] currentKey: " + currentKey, forceWriteLogBothDbgRel: true);
+                            if (hKey != null)
+                            {
+                                hKey.Flush();
+                                hKey.Close();
+                                hKey = null;
+                            }
                             if (currentKey.StartsWith("HKEY_LOCAL_MACHINE"))
                             {
-                                if (hKey != null)
-                                {
-                                    hKey.Flush();
-                                    hKey.Close();
-                                }
                                 currentKey = currentKey.Substring("HKEY_LOCAL_MACHINE\\".Length);
                                 WriteLog("[OBTEZOInfo] currentKey fixed: " + currentKey, forceWriteLogBothDbgRel: true);
                                 RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
@@ -1234,6 +1238,7 @@ namespace ConfigUpdateTool
                                     {
                                         WriteLog(string.Format("[OBTEZOErr] key {0} is null", hKey), forceWriteLogBothDbgRel: true);
                                     }
+                                    baseKey.Close();
                                 }
                             }
                             continue;
@@ -1299,6 +1304,10 @@ namespace ConfigUpdateTool
             {
                 WriteLog("[OBTEZODebug] tracing", forceWriteLogBothDbgRel: true);
                 WriteLog(ex.Message, forceWriteLogBothDbgRel: true);
+                if (hKey != null)
+                {
+                    hKey.Close();
+                }
             }
             WriteLog("[OBTEZOInfo] installRegistory end\n");
         }

@@ -73,6 +73,7 @@ namespace ConfigUpdateTool
             objCFand.RestoreBackup(objCFand.didRefUpdated);
             objCFand.GetLastVersion();
 
+            int initErrCheck = isErrCheck;
             isErrCheck = objCFand.CheckInterval(false);
             // Leaves only when the interval has not elapsed and neither forceCheckForUpdate nor
             // the second argument requests a check.
@@ -82,9 +83,9 @@ namespace ConfigUpdateTool
             }
 
   
-            // Resetting here discards the CheckInterval result, so the update chain below always
-            // starts as if no error occurred once the interval check has not exited.
-            isErrCheck = 0;
+            // Restoring the result from before the interval check discards the CheckInterval
+            // result, so the update chain below starts when initialization succeeded.
+            isErrCheck = initErrCheck;
             if (isErrCheck == 0)
             {
                 isTestMode = objCFand.CheckTestMode();
@@ -117,8 +118,7 @@ namespace ConfigUpdateTool
                 {
                     objCFand.WriteLog("[OBTEZOInfo] OBTEZO_RESULT_ALREADY_UP_TO_DATE", false);
                     // Code 2 from JsonResultCheck is mapped to 10 so the download steps below are
-                    // skipped. Because of that mapping, the isErrCheck == 2 test further down does
-                    // not match this path.
+                    // skipped.
                     isErrCheck = 10;
                     final_OBTEZO = CommonFunction.OBTEZO_RESULT.OBTEZO_RESULT_ALREADY_UP_TO_DATE;
                 }
@@ -177,7 +177,7 @@ namespace ConfigUpdateTool
                 objCFand.UpdateXml("LatestVersion", objCFand.latestVersion);
             }
             // error is avoided regardless of the installation result.
-            if (isErrCheck == 0 || isErrCheck == 2)
+            if (isErrCheck == 0 || isErrCheck == 10)
             {// config 정보 업데이트 -- checkdate, updatecount
                 objCFand.UpdateXml("CheckDate", objCFand.GetToday("yyyyMMdd"));
                 objCFand.UpdateXml("CheckCount", objCFand.xmlCheckConfigCount.ToString());

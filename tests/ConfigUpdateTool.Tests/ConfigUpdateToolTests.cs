@@ -80,8 +80,12 @@ namespace ConfigUpdateTool.Tests
         public void IntervalSkipsTheCheckUnlessTheSecondArgumentAsks()
         {
             Run("0", "0");
+            string yesterday = DateTime.Now.AddDays(-1).ToString("yyyyMMdd");
+            SetValue(workSettings, "CheckDate", yesterday);
             Assert.Equal(1, Run("0", "0"));
             Assert.DoesNotContain("GetServerResponse start", output);
+            // A skipped run keeps the last check's date, so daily runs still reach the interval.
+            Assert.Equal(yesterday, GetValue(workSettings, "CheckDate"));
             Assert.Equal(4, Run("0", "1"));
             Assert.Contains("Failed to connect to server", output);
             AssertProfileIs(ShippedProfile);
@@ -137,6 +141,14 @@ namespace ConfigUpdateTool.Tests
             {
                 Assert.Equal(File.ReadAllText(Path.Combine(ShippedProfile, "OBTEZO.ini")), ini.ReadToEnd());
             }
+        }
+
+        [Fact]
+        public void UpdateMissingAProfileFileIsNotReportedAsCompleted()
+        {
+            StartServer("1.10", "1.00", "OBTEZO.reg");
+            Assert.Equal(4, Run("0", "0"));
+            Assert.DoesNotContain("Reg is updated", output);
         }
 
         [Fact]
@@ -208,11 +220,15 @@ namespace ConfigUpdateTool.Tests
             }
         }
 
-        /// <summary>Starts the update server stand-in on a copy of the example package; returns that copy.</summary>
-        private string StartServer(string version, string appCompatibleVersion)
+        /// <summary>Starts the update server stand-in on a copy of the example package, less the files left out; returns that copy.</summary>
+        private string StartServer(string version, string appCompatibleVersion, params string[] leftOut)
         {
             string package = Path.Combine(root, "update");
             CopyFiles(ExamplePackage, package);
+            foreach (string name in leftOut)
+            {
+                File.Delete(Path.Combine(package, name));
+            }
             SetValue(Path.Combine(package, "ConfigVersion.xml"), "AppCompatibleVersion", appCompatibleVersion);
             int port = FreePort();
             server = new UpdateServer(port, package, version);
