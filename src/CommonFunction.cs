@@ -215,11 +215,11 @@ namespace ConfigUpdateTool
                 string sXml = File.ReadAllText(xmlPath);
                 XmlDocument xmlDataDoc = new XmlDocument();
                 xmlDataDoc.LoadXml(sXml);
-                foreach (XmlNode yaml in xmlDataDoc.SelectNodes("sections/section"))
+                foreach (XmlNode section in xmlDataDoc.SelectNodes("sections/section"))
                 {
-                    string type = yaml.SelectSingleNode("type").InnerText;
-                    string name = yaml.SelectSingleNode("name").InnerText;
-                    string value = yaml.SelectSingleNode("value").InnerText;
+                    string type = section.SelectSingleNode("type").InnerText;
+                    string name = section.SelectSingleNode("name").InnerText;
+                    string value = section.SelectSingleNode("value").InnerText;
                     if (type == "WinEnvironment" && name == "WorkDir")
                     {
 
@@ -288,11 +288,11 @@ namespace ConfigUpdateTool
                 sXml = File.ReadAllText(xmlRefPath);
                 XmlDocument xmlDataDoc = new XmlDocument();
                 xmlDataDoc.LoadXml(sXml);
-                foreach (XmlNode yaml in xmlDataDoc.SelectNodes("sections/section"))
+                foreach (XmlNode section in xmlDataDoc.SelectNodes("sections/section"))
                 {
-                    string type = yaml.SelectSingleNode("type").InnerText;
-                    string name = yaml.SelectSingleNode("name").InnerText;
-                    string value = yaml.SelectSingleNode("value").InnerText;
+                    string type = section.SelectSingleNode("type").InnerText;
+                    string name = section.SelectSingleNode("name").InnerText;
+                    string value = section.SelectSingleNode("value").InnerText;
 
                     if (type == "MelreBex" && name == "LastVersion")
                     {
@@ -707,10 +707,10 @@ namespace ConfigUpdateTool
                 sXml = File.ReadAllText(xmlVerPath);
                 XmlDocument xmlDataDoc = new XmlDocument();
                 xmlDataDoc.LoadXml(sXml);
-                foreach (XmlNode yaml in xmlDataDoc.SelectNodes("Links/Link"))
+                foreach (XmlNode link in xmlDataDoc.SelectNodes("Links/Link"))
                 {
-                    string name = yaml.SelectSingleNode("name").InnerText;
-                    string value = yaml.SelectSingleNode("value").InnerText;
+                    string name = link.SelectSingleNode("name").InnerText;
+                    string value = link.SelectSingleNode("value").InnerText;
                     if (name == xmlVerFile)
                     {
                         lastVersion = value;
@@ -748,10 +748,10 @@ namespace ConfigUpdateTool
                 sXml = File.ReadAllText(xmlVerPath);
                 XmlDocument xmlDataDoc = new XmlDocument();
                 xmlDataDoc.LoadXml(sXml);
-                foreach (XmlNode yaml in xmlDataDoc.SelectNodes("Links/Link"))
+                foreach (XmlNode link in xmlDataDoc.SelectNodes("Links/Link"))
                 {
-                    string name = yaml.SelectSingleNode("name").InnerText;
-                    string value = yaml.SelectSingleNode("value").InnerText;
+                    string name = link.SelectSingleNode("name").InnerText;
+                    string value = link.SelectSingleNode("value").InnerText;
                     if (name == xmlVerFile)
                     {
                         latestVersion = value;
@@ -779,10 +779,10 @@ namespace ConfigUpdateTool
                 sXml = File.ReadAllText(xmlTmpPath);
                 XmlDocument xmlDataDoc = new XmlDocument();
                 xmlDataDoc.LoadXml(sXml);
-                foreach (XmlNode yaml in xmlDataDoc.SelectNodes("Links/Link"))
+                foreach (XmlNode link in xmlDataDoc.SelectNodes("Links/Link"))
                 {
-                    string name = yaml.SelectSingleNode("name").InnerText;
-                    string value = yaml.SelectSingleNode("value").InnerText;
+                    string name = link.SelectSingleNode("name").InnerText;
+                    string value = link.SelectSingleNode("value").InnerText;
                     if (name == xmlVerFile)
                     {
                         latestVersion = value;
@@ -934,18 +934,18 @@ namespace ConfigUpdateTool
             WriteLog("[OBTEZOInfo] UpdateXml start");
             XElement xml = XElement.Load(xmlRefPath);
 
-            var value = from item in xml.Elements("section")
-                        where item.Element("name").Value == itemName
-                        select item;
+            var sections = from item in xml.Elements("section")
+                           where item.Element("name").Value == itemName
+                           select item;
 
-            var query = value.Single();
+            var section = sections.Single();
 
-            string old_value = query.Element("value").Value;
-            query.Element("value").Value = itemValue;
+            string old_value = section.Element("value").Value;
+            section.Element("value").Value = itemValue;
 
             xml.Save(xmlRefPath);
 
-            WriteLog("Xml element " + itemName + " is updated from " + old_value + " to " + query.Element("value").Value);
+            WriteLog("Xml element " + itemName + " is updated from " + old_value + " to " + section.Element("value").Value);
         }
 
         public bool CheckTestModeErr(ref int errorNo)
