@@ -119,7 +119,7 @@ namespace ConfigUpdateTool
                 }
                 if (!string.IsNullOrEmpty(workDir))
                 {
-                    if (forceWriteLogBothDbgRel == true)
+                    if (forceWriteLogBothDbgRel)
                     {
 
                         System.IO.File.AppendAllText(logPath, outputString);
@@ -243,7 +243,7 @@ namespace ConfigUpdateTool
                     }
                     if (type == "TestMode" && name == "IsServerTestMode")
                     {
-                        IsServerTestMode = value != "0" ? true : false;
+                        IsServerTestMode = value != "0";
                     }
                 }
             }
@@ -486,8 +486,6 @@ namespace ConfigUpdateTool
         {
             WriteLog("[OBTEZOInfo] GetServerResponse start");
             Uri uri = new Uri(serverURL);
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
             var task = GetWebPageAsync(uri);
             task.Wait();
             string result = task.Result;
@@ -497,7 +495,6 @@ namespace ConfigUpdateTool
             }
             else
             {
-                sw.Stop();
                 WriteLog("[OBTEZOInfo] Response：" + result);
                 responseJSON = result.Replace("[", "").Replace("]", "");
                 return (int)ExistCode.Normal;
@@ -589,19 +586,19 @@ namespace ConfigUpdateTool
                     JObject jsonUpdateInfo = (JObject)JsonConvert.DeserializeObject(jsonOptionInfo.Value.ToString());
                     foreach (var update_info in jsonUpdateInfo)
                     {
-                        if (update_info.Key.ToString().Equals("latest_version"))
+                        if (update_info.Key.Equals("latest_version"))
                         {
                             latestVersion = (String)update_info.Value;
                         }
-                        if (update_info.Key.ToString().Equals("update_url"))
+                        if (update_info.Key.Equals("update_url"))
                         {
                             updateURL = (String)update_info.Value;
                         }
-                        if (update_info.Key.ToString().Equals("update_hash"))
+                        if (update_info.Key.Equals("update_hash"))
                         {
                             updateHash = (String)update_info.Value;
                         }
-                        if (update_info.Key.ToString().Equals("update_size"))
+                        if (update_info.Key.Equals("update_size"))
                         {
                             updateSize = (String)update_info.Value;
                         }
@@ -685,10 +682,9 @@ namespace ConfigUpdateTool
         public int UnzipConfig()
         {
             WriteLog("[OBTEZOInfo] UnzipConfig start");
-            int ret = (int)ExistCode.Normal;
 
             //--- 圧縮ファイルを展開
-            ret = DeleteDir(tmpDirPath);
+            int ret = DeleteDir(tmpDirPath);
             if (ret != (int)ExistCode.Normal) return ret;
 
             return UnzipFile(downloadPath, tmpDirPath);
@@ -895,9 +891,9 @@ namespace ConfigUpdateTool
                     break;
                 }
             }
-            if (fileNotFound | forceRestore | didRefUpdated == true)
+            if (fileNotFound | forceRestore | didRefUpdated)
             {
-                if (!File.Exists(backupPath) | didRefUpdated == true)
+                if (!File.Exists(backupPath) | didRefUpdated)
                 {
                     string backupFilePath = AppDomain.CurrentDomain.BaseDirectory + backupFile;
                     //--- バックアップファイルがない
@@ -1166,8 +1162,7 @@ namespace ConfigUpdateTool
                     throw new Exception("[OBTEZOErr] Not Admin.");
                 }
 
-                string[] regLines = null;
-                regLines = System.IO.File.ReadAllLines(registry);
+                string[] regLines = System.IO.File.ReadAllLines(registry);
                 string currentKey = null;
 
                 WriteLog(string.Format("[OBTEZOInfo] {0} lines is read", regLines.Length), forceWriteLogBothDbgRel: true);
@@ -1192,7 +1187,7 @@ namespace ConfigUpdateTool
                                 currentKey = currentKey.Substring("HKEY_LOCAL_MACHINE\\".Length);
                                 WriteLog("[OBTEZOInfo] currentKey fixed: " + currentKey, forceWriteLogBothDbgRel: true);
                                 RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
-                                    Environment.Is64BitOperatingSystem == true ? RegistryView.Registry64 : RegistryView.Registry32);
+                                    Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
                                 if (baseKey != null)
                                 {
                                     WriteLog("[OBTEZOInfo] loacalMachine key opened", forceWriteLogBothDbgRel: true);

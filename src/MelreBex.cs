@@ -20,8 +20,7 @@ namespace ConfigUpdateTool
             CommonFunction.OBTEZO_RESULT final_OBTEZO = CommonFunction.OBTEZO_RESULT.OBTEZO_RESULT_UNKOWN;
             CommonFunction commonFunction = new CommonFunction();
 
-            int errCode = 0;
-            errCode = commonFunction.Init();
+            int errCode = commonFunction.Init();
             commonFunction.WriteLog("[OBTEZOInfo] init completed.", false);
 
             string arg1 = "";
@@ -39,8 +38,8 @@ namespace ConfigUpdateTool
             }
             // Any value other than the literal "0" counts as true, including an empty string or
             // "false".
-            bool arg1Check = (arg1 == "0") ? false : true;
-            bool arg2Check = (arg2 == "0") ? false : true;
+            bool arg1Check = arg1 != "0";
+            bool arg2Check = arg2 != "0";
 
             if (errCode == 0)
             {
@@ -65,7 +64,7 @@ namespace ConfigUpdateTool
                 // the backup restore and the interval check.
                 if (commonFunction.CheckTestModeErr(ref exitCode_TestMode))
                 {
-                    commonFunction.WriteLog(String.Format("[OBTEZOInfo] CheckConfig ExitCode [{0}] LastVersion [{1}] LatestVersion [{2}] ", (int)exitCode_TestMode, (string)commonFunction.lastVersion, (string)commonFunction.latestVersion), false);
+                    commonFunction.WriteLog(String.Format("[OBTEZOInfo] CheckConfig ExitCode [{0}] LastVersion [{1}] LatestVersion [{2}] ", exitCode_TestMode, commonFunction.lastVersion, commonFunction.latestVersion), false);
                     System.Environment.Exit(exitCode_TestMode);
                 }
             }
@@ -160,7 +159,7 @@ namespace ConfigUpdateTool
             }
             else
             {
-                commonFunction.WriteLog(String.Format("errcode: {0}", (int)errCode), true);
+                commonFunction.WriteLog(String.Format("errcode: {0}", errCode), true);
             }
 
             // Test mode reaches the install step even when an earlier step failed. installProfile
@@ -207,7 +206,7 @@ namespace ConfigUpdateTool
                 commonFunction.UpdateXml("UpdateCount", commonFunction.xmlUpdateConfigCount.ToString());
             }
 
-            commonFunction.WriteLog(String.Format("CheckConfig ExitCode [{0}] LastVersion [{1}] LatestVersion [{2}]", (int)errCode, (string)commonFunction.lastVersion, (string)commonFunction.latestVersion), false);
+            commonFunction.WriteLog(String.Format("CheckConfig ExitCode [{0}] LastVersion [{1}] LatestVersion [{2}]", errCode, commonFunction.lastVersion, commonFunction.latestVersion), false);
             commonFunction.WriteLog("Update tool returned with 0x" + final_OBTEZO.ToString("X"), false);
             System.Environment.Exit((int)final_OBTEZO);
         }
