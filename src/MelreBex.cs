@@ -29,7 +29,7 @@ namespace ConfigUpdateTool
             if (args.Length != 2)
             {
                 commonFunction.WriteLog("[OBTEZOErr] Number of args is not correct.", false);
-                System.Environment.Exit(4);
+                System.Environment.Exit((int)CommonFunction.OBTEZO_RESULT.OBTEZO_RESULT_UNKOWN);
             }
             else
             {
@@ -47,7 +47,7 @@ namespace ConfigUpdateTool
                 commonFunction.WriteLog("[OBTEZOInfo] Got reference.", false);
                 // A return of 13 leads to a second GetReference call and sets didRefUpdated, which
                 // RestoreBackup reads later.
-                if (errCode == 13)
+                if (errCode == (int)CommonFunction.ExistCode.FailedReadRefereceFile)
                 {
                     // update reference 
                     errCode = commonFunction.GetReference();
@@ -76,9 +76,9 @@ namespace ConfigUpdateTool
             errCode = commonFunction.CheckInterval(false);
             // Leaves only when the interval has not elapsed and neither forceCheckForUpdate nor
             // the second argument requests a check.
-            if (errCode == 15 && !commonFunction.forceCheckForUpdate && !arg2Check)
+            if (errCode == (int)CommonFunction.ExistCode.NotNextCheckDate && !commonFunction.forceCheckForUpdate && !arg2Check)
             {//not the interval
-                System.Environment.Exit(1);
+                System.Environment.Exit((int)CommonFunction.OBTEZO_RESULT.OBTEZO_RESULT_ALREADY_UP_TO_DATE);
             }
 
   
@@ -113,20 +113,18 @@ namespace ConfigUpdateTool
                 {   // install 할 Config 여부 및 정보 로그 작성
                     errCode = commonFunction.JsonResultInfo();
                 }
-                else if (errCode == 2)
+                else if (errCode == (int)CommonFunction.ExistCode.ResponseWithoutUpdate)
                 {
                     commonFunction.WriteLog("[OBTEZOInfo] OBTEZO_RESULT_ALREADY_UP_TO_DATE", false);
                     // Code 2 from JsonResultCheck is mapped to 10 so the download steps below are
                     // skipped.
-                    errCode = 10;
+                    errCode = (int)CommonFunction.ExistCode.WithoutUpdate;
                     final_OBTEZO = CommonFunction.OBTEZO_RESULT.OBTEZO_RESULT_ALREADY_UP_TO_DATE;
                 }
                 else
                 {
                     commonFunction.WriteLog("[OBTEZOErr] Failed to connect to server", false);
-                    // 0x13 is hexadecimal, which is 19, and differs from the decimal 13 tested
-                    // earlier.
-                    errCode = 0x13;
+                    errCode = (int)CommonFunction.ExistCode.FailedGetServerVersion;
                     final_OBTEZO = CommonFunction.OBTEZO_RESULT.OBTEZO_RESULT_UNKOWN;
                 }
                 if (errCode == 0)
@@ -176,7 +174,7 @@ namespace ConfigUpdateTool
                 commonFunction.UpdateXml("LatestVersion", commonFunction.latestVersion);
             }
             // error is avoided regardless of the installation result.
-            if (errCode == 0 || errCode == 10)
+            if (errCode == 0 || errCode == (int)CommonFunction.ExistCode.WithoutUpdate)
             {// config 정보 업데이트 -- checkdate, updatecount
                 commonFunction.UpdateXml("CheckDate", commonFunction.GetToday("yyyyMMdd"));
                 commonFunction.UpdateXml("CheckCount", commonFunction.xmlCheckConfigCount.ToString());
