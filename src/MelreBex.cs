@@ -72,7 +72,7 @@ namespace ConfigUpdateTool
             commonFunction.RestoreBackup(commonFunction.didRefUpdated);
             commonFunction.GetLastVersion();
 
-            int initErrCheck = errCode;
+            int initErrCode = errCode;
             errCode = commonFunction.CheckInterval(false);
             // Leaves only when the interval has not elapsed and neither forceCheckForUpdate nor
             // the second argument requests a check.
@@ -84,7 +84,7 @@ namespace ConfigUpdateTool
   
             // Restoring the result from before the interval check discards the CheckInterval
             // result, so the update chain below starts when initialization succeeded.
-            errCode = initErrCheck;
+            errCode = initErrCode;
             if (errCode == 0)
             {
                 isTestMode = commonFunction.CheckTestMode();
